@@ -2,8 +2,9 @@
  * Stores cache entries in memcached through EnyimMemcachedCore, using a synchronous and an
  * asynchronous provider that share one connection table. Each provider turns its sorted node list
  * into a connection key. Init reuses the client stored under that key or builds one, so providers
- * with the same nodes in any order share a client. Values are written as JSON text, keys are
- * reduced to a bounded normalized form, and expiry gets a spread of up to five percent either way.
+ * with the same nodes in any order share a client, and the last of them to be disposed frees it.
+ * Values are written as JSON text, keys are reduced to a bounded normalized form, and expiry gets
+ * a spread of up to five percent either way.
  * Store failures are logged and turned into default results instead of exceptions.
  */
 using Enyim.Caching;
@@ -30,6 +31,10 @@ public static class HazelcastCacheProviderConnections
     /// it, so a sync and an async provider on the same nodes also share one client.
     /// </summary>
     internal static readonly ConcurrentDictionary<string, MemcachedClient> connections = new ConcurrentDictionary<string, MemcachedClient>();
+    /// <summary>
+    /// How many initialized, undisposed providers hold the client under each connection key.
+    /// </summary>
+    internal static readonly ConcurrentDictionary<string, int> users = new ConcurrentDictionary<string, int>();
 }
 
 /// <summary>
@@ -58,7 +63,7 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
 
     /// <summary>
     /// When reading, JSON names match members regardless of case and public fields are filled as
-    /// well as properties. Serialize calls the serializer without these options.
+    /// well as properties. Serialize writes with the same options, so public fields are stored.
     /// </summary>
     internal static JsonSerializerOptions jSerOptions = new JsonSerializerOptions
     {
@@ -115,14 +120,20 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
     /// <summary>
     /// Must run before Get, Insert, Exists or Remove. Until then client is null, and each of those
     /// fails into its catch. A null result from GetClient is not stored, so the next Init tries
-    /// again.
+    /// again. Once a provider holds a client, a repeated Init keeps it. The lock makes providers
+    /// that start together share one client.
     /// </summary>
     public void Init()
     {
-        if (!HazelcastCacheProviderConnections.connections.TryGetValue(connectionKey, out client))
+        lock (HazelcastCacheProviderConnections._lockconnections)
         {
-            client = GetClient(Enyim.Caching.Memcached.MemcachedProtocol.Binary, false);
-            if (client != null) HazelcastCacheProviderConnections.connections.TryAdd(connectionKey, client);
+            if (client != null) return;
+            if (!HazelcastCacheProviderConnections.connections.TryGetValue(connectionKey, out client))
+            {
+                client = GetClient(Enyim.Caching.Memcached.MemcachedProtocol.Binary, false);
+                if (client != null) HazelcastCacheProviderConnections.connections.TryAdd(connectionKey, client);
+            }
+            if (client != null) HazelcastCacheProviderConnections.users.AddOrUpdate(connectionKey, 1, (_, count) => count + 1);
         }
     }
 
@@ -141,8 +152,8 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
     }
 
     /// <summary>
-    /// Every error is caught and dropped, including the ArgumentNullException that fixKey raises
-    /// for an empty key, so Remove never throws and logs nothing.
+    /// Every error is caught, logged and dropped, including the ArgumentNullException that fixKey
+    /// raises for an empty key, so Remove never throws.
     /// </summary>
     public void Remove(string key)
     {
@@ -152,19 +163,20 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
         }
         catch (Exception ex)
         {
+            BaseCache<T>.Logger.Warning(new Mirinex.Log.LogMessage().SetMessage("HazelcastCacheProvider> remove exception").SetLevel(Mirinex.Log.PriorityLevel.Critical).SetCustomKeyValue("objectType", typeof(T).ToString()).SetCustomKeyValue("cache key", key).SetException(ex));
         }
     }
 
     /// <summary>
-    /// Null becomes the sentinel text; otherwise the default serializer options are used. A
-    /// serializer failure is logged and yields null.
+    /// Null becomes the sentinel text; otherwise jSerOptions are used. A serializer failure is
+    /// logged and yields null.
     /// </summary>
     protected virtual string Serialize<T>(T obj)
     {
         try
         {
             if (obj == null) return nullString;
-            return System.Text.Json.JsonSerializer.Serialize(obj);
+            return System.Text.Json.JsonSerializer.Serialize(obj, jSerOptions);
         }
         catch (Exception ex)
         {
@@ -204,7 +216,8 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
         if (randomizeExpiration && expiration != TimeSpan.Zero)
         {
             var delay = expiration.TotalSeconds * 0.1;
-            var offset = delay / 2 - Rnd.NextDouble() * delay;
+            double offset;
+            lock (Rnd) offset = delay / 2 - Rnd.NextDouble() * delay;
             expiration = expiration.Add(TimeSpan.FromSeconds(offset));
         }
         // A null value is logged and never written, so Insert itself never stores the sentinel.
@@ -264,9 +277,10 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
     }
 
     /// <summary>
-    /// Only the call whose TryRemove takes the entry out of the shared table disposes the client.
-    /// After that, a later Init for the same nodes builds a new client. disposedValue is set only
-    /// on the disposing path, so repeated calls do nothing.
+    /// Only the last initialized provider holding the shared client takes it out of the table and
+    /// disposes it; the others leave it to the providers still using it. After that, a later Init
+    /// for the same nodes builds a new client. disposedValue is set only on the disposing path, so
+    /// repeated calls do nothing.
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
@@ -274,9 +288,12 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
         {
             if (disposing)
             {
-                if (HazelcastCacheProviderConnections.connections.TryRemove(connectionKey, out _))
+                lock (HazelcastCacheProviderConnections._lockconnections)
                 {
-                    client?.Dispose();
+                    if (client != null && --HazelcastCacheProviderConnections.users[connectionKey] == 0 && HazelcastCacheProviderConnections.connections.TryRemove(connectionKey, out _))
+                    {
+                        client?.Dispose();
+                    }
                 }
 
                 disposedValue = true;
@@ -366,10 +383,15 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
     /// </summary>
     public void Init()
     {
-        if (!HazelcastCacheProviderConnections.connections.TryGetValue(connectionKey, out client))
+        lock (HazelcastCacheProviderConnections._lockconnections)
         {
-            client = GetClient(Enyim.Caching.Memcached.MemcachedProtocol.Binary, false);
-            if (client != null) HazelcastCacheProviderConnections.connections.TryAdd(connectionKey, client);
+            if (client != null) return;
+            if (!HazelcastCacheProviderConnections.connections.TryGetValue(connectionKey, out client))
+            {
+                client = GetClient(Enyim.Caching.Memcached.MemcachedProtocol.Binary, false);
+                if (client != null) HazelcastCacheProviderConnections.connections.TryAdd(connectionKey, client);
+            }
+            if (client != null) HazelcastCacheProviderConnections.users.AddOrUpdate(connectionKey, 1, (_, count) => count + 1);
         }
     }
     /// <summary>
@@ -385,8 +407,8 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
     }
 
     /// <summary>
-    /// Unlike the synchronous Remove, failures here are logged before being dropped, though the
-    /// task still completes without an exception.
+    /// As in the synchronous Remove, failures are logged before being dropped, and the task still
+    /// completes without an exception.
     /// </summary>
     public async Task RemoveAsync(string key)
     {
@@ -405,7 +427,7 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
         try
         {
             if (obj == null) return nullString;
-            return System.Text.Json.JsonSerializer.Serialize(obj);
+            return System.Text.Json.JsonSerializer.Serialize(obj, jSerOptions);
         }
         catch (Exception ex)
         {
@@ -442,7 +464,8 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
         if (randomizeExpiration && expiration != TimeSpan.Zero)
         {
             var delay = expiration.TotalSeconds * 0.1;
-            var offset = delay / 2 - Rnd.NextDouble() * delay;
+            double offset;
+            lock (Rnd) offset = delay / 2 - Rnd.NextDouble() * delay;
             expiration = expiration.Add(TimeSpan.FromSeconds(offset));
         }
         // Null values are logged and skipped, matching the synchronous Insert.
@@ -504,8 +527,8 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
     }
 
     /// <summary>
-    /// Same shared-table rule as the synchronous Dispose: only the caller whose TryRemove succeeds
-    /// disposes the client, and the flag makes later calls no-ops.
+    /// Same shared-table rule as the synchronous Dispose: only the last provider holding the client
+    /// disposes it, and the flag makes later calls no-ops.
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
@@ -513,9 +536,12 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
         {
             if (disposing)
             {
-                if (HazelcastCacheProviderConnections.connections.TryRemove(connectionKey, out _))
+                lock (HazelcastCacheProviderConnections._lockconnections)
                 {
-                    client?.Dispose();
+                    if (client != null && --HazelcastCacheProviderConnections.users[connectionKey] == 0 && HazelcastCacheProviderConnections.connections.TryRemove(connectionKey, out _))
+                    {
+                        client?.Dispose();
+                    }
                 }
                 disposedValue = true;
             }

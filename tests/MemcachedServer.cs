@@ -89,4 +89,5 @@ public class Item
 {
     public string Name { get; set; }
     public int Count { get; set; }
+    public string Note;
 }

@@ -30,9 +30,9 @@ public class ProviderTests
     public void InsertGetExistsAndRemoveAClassValue()
     {
         var provider = newProvider(nodes);
-        provider.Insert("sync item", new Item { Name = "Kůň", Count = 3 }, TimeSpan.FromMinutes(1));
+        provider.Insert("sync item", new Item { Name = "Kůň", Count = 3, Note = "field" }, TimeSpan.FromMinutes(1));
         var read = provider.Get("sync item");
-        Assert.Equal(("Kůň", 3), (read.Name, read.Count));
+        Assert.Equal(("Kůň", 3, "field"), (read.Name, read.Count, read.Note));
         Assert.True(provider.Exists("sync item"));
         provider.Remove("sync item");
         Assert.False(provider.Exists("sync item"));
@@ -44,9 +44,9 @@ public class ProviderTests
     {
         var provider = new MemcachedCacheProviderAsync<Item>(nodes);
         provider.Init();
-        await provider.InsertAsync("async item", new Item { Name = "Kůň", Count = 3 }, TimeSpan.FromMinutes(1));
+        await provider.InsertAsync("async item", new Item { Name = "Kůň", Count = 3, Note = "field" }, TimeSpan.FromMinutes(1));
         var read = await provider.GetAsync("async item");
-        Assert.Equal(("Kůň", 3), (read.Name, read.Count));
+        Assert.Equal(("Kůň", 3, "field"), (read.Name, read.Count, read.Note));
         Assert.True(await provider.ExistsAsync("async item"));
         await provider.RemoveAsync("async item");
         Assert.False(await provider.ExistsAsync("async item"));
@@ -81,18 +81,24 @@ public class ProviderTests
     }
 
     [Fact]
-    public void ProvidersOnTheSameNodesInAnyOrderShareOneClientThatDisposeFrees()
+    public async Task ProvidersOnTheSameNodesInAnyOrderShareOneClientThatTheLastDisposeFrees()
     {
         var port = nodes[0].Split(':')[1];
         string[] pair = { "127.0.0.1:" + port, "localhost:" + port };
         var first = newProvider(pair);
-        var second = newProvider(pair.Reverse().ToArray());
-        second.Insert("shared", new Item { Name = "shared" }, TimeSpan.FromMinutes(1));
-        first.Dispose();
-        Assert.Null(second.Get("shared"));
+        var second = new MemcachedCacheProviderAsync<Item>(pair.Reverse().ToArray());
+        second.Init();
         var third = newProvider(pair);
+        third.Insert("shared", new Item { Name = "shared" }, TimeSpan.FromMinutes(1));
+        first.Dispose();
+        Assert.Equal("shared", (await second.GetAsync("shared"))?.Name);
+        second.Dispose();
         Assert.Equal("shared", third.Get("shared")?.Name);
         third.Dispose();
+        Assert.Null(third.Get("shared"));
+        var fourth = newProvider(pair);
+        Assert.Equal("shared", fourth.Get("shared")?.Name);
+        fourth.Dispose();
     }
 
     [Fact]
