@@ -171,7 +171,7 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
     /// Null becomes the sentinel text; otherwise jSerOptions are used. A serializer failure is
     /// logged and yields null.
     /// </summary>
-    protected virtual string Serialize<T>(T obj)
+    protected virtual string Serialize<T2>(T2 obj)
     {
         try
         {
@@ -422,7 +422,7 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
 
         }
     }
-    protected virtual string Serialize<T>(T obj)
+    protected virtual string Serialize<T2>(T2 obj)
     {
         try
         {
