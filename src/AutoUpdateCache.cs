@@ -56,9 +56,7 @@ public class AutoUpdateCacheManager<T, Key> : ManagerBase<T, Key, AutoUpdateCach
     /// </summary>
     protected override AutoUpdateCache<T> getNewTCacheInstance(Key key, TimeSpan expiration, Func<Key, T> contentFunc)
     {
-        var cache = new AutoUpdateCache<T>(expiration, keyPrefix + keyValueSelector(key), (o) => { return contentFunc(key); }, nodeIPs, randomizeExpiration);
-
-        return cache;
+        return new AutoUpdateCache<T>(expiration, keyPrefix + keyValueSelector(key), (o) => { return contentFunc(key); }, nodeIPs, randomizeExpiration);
     }
 
     /// <summary>

@@ -83,9 +83,7 @@ public class Manager<T, Key> : ManagerBase<T, Key, Cache<T>> where T : class
     /// </summary>
     protected override Cache<T> getNewTCacheInstance(Key key, TimeSpan expiration, Func<Key, T> contentFunc)
     {
-        var cache = new Cache<T>(expiration, keyPrefix + keyValueSelector(key), (o) => { return contentFunc(key); }, nodeIPs);
-
-        return cache;
+        return new Cache<T>(expiration, keyPrefix + keyValueSelector(key), (o) => { return contentFunc(key); }, nodeIPs);
     }
 
     /// <summary>
