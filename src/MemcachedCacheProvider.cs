@@ -49,7 +49,7 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
 
     readonly string connectionKey;
 
-    public static Logger Logger = Logger.CreateLogger("Mirinex.CacheAsync.V20.Hazelcast", (LoggerConfiguration)null);
+    public static Logger Logger = Logger.CreateLogger("Mirinex.CacheAsync.V20.Hazelcast", null);
 
     /// <summary>
     /// Sentinel text stored for a null object; Deserialize maps it straight back to default without
@@ -113,8 +113,7 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
                                     })
                                     .AddLogging(builder => builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning))
                                     .BuildServiceProvider();
-        IMemcachedClient factory = serviceProvider.GetService<IMemcachedClient>();
-        return factory as MemcachedClient;
+        return serviceProvider.GetService<IMemcachedClient>() as MemcachedClient;
     }
 
     /// <summary>
@@ -147,8 +146,7 @@ public class MemcachedCacheProvider<T> : ICacheProvider<T>, IDisposable where T 
     {
         if (string.IsNullOrEmpty(key)) throw new ArgumentNullException(nameof(key));
         if (System.Text.Encoding.UTF8.GetByteCount(key) > 1024) return Mirinex.Crypto.Hash.ComputeHashToBase64(key);
-        key = Mirinex.TextUtil.NormalizeToPureTextLower(key, Mirinex.TextUtil.DefaultAllowedCharsRegexForNormalizatedIdentifier, "_");
-        return key;
+        return Mirinex.TextUtil.NormalizeToPureTextLower(key, Mirinex.TextUtil.DefaultAllowedCharsRegexForNormalizatedIdentifier, "_");
     }
 
     /// <summary>
@@ -323,7 +321,7 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
     /// <summary>
     /// Same logger name as the synchronous provider, so both write under one category.
     /// </summary>
-    public static Logger Logger = Logger.CreateLogger("Mirinex.CacheAsync.V20.Hazelcast", (LoggerConfiguration)null);
+    public static Logger Logger = Logger.CreateLogger("Mirinex.CacheAsync.V20.Hazelcast", null);
 
     const string nullString = "/*null*/";
     static Random Rnd = new Random(39475);
@@ -374,8 +372,7 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
                                     })
                                     .AddLogging(builder => builder.SetMinimumLevel(Microsoft.Extensions.Logging.LogLevel.Warning))
                                     .BuildServiceProvider();
-        IMemcachedClient factory = serviceProvider.GetService<IMemcachedClient>();
-        return factory as MemcachedClient;
+        return serviceProvider.GetService<IMemcachedClient>() as MemcachedClient;
     }
     /// <summary>
     /// Must run before any async operation; until then client is null and each call fails into its
@@ -402,8 +399,7 @@ public class MemcachedCacheProviderAsync<T> : ICacheProviderAsync<T>, IDisposabl
     {
         if (string.IsNullOrEmpty(key)) throw new ArgumentNullException(nameof(key));
         if (System.Text.Encoding.UTF8.GetByteCount(key) > 1024) return Mirinex.Crypto.Hash.ComputeHashToBase64(key);
-        key = Mirinex.TextUtil.NormalizeToPureTextLower(key, Mirinex.TextUtil.DefaultAllowedCharsRegexForNormalizatedIdentifier, "_");
-        return key;
+        return Mirinex.TextUtil.NormalizeToPureTextLower(key, Mirinex.TextUtil.DefaultAllowedCharsRegexForNormalizatedIdentifier, "_");
     }
 
     /// <summary>
