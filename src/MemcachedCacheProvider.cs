@@ -16,7 +16,6 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Mirinex.Log;
 using Mirinex.Cache;
-using Serilog;
 using Enyim.Caching.Memcached;
 using System.Linq;
 using System.Text.Json;
